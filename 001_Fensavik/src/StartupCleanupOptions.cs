@@ -1,0 +1,6 @@
+namespace Fensavik;
+
+public sealed record StartupCleanupOptions
+{
+  public bool AllowElevation { get; init; }
+}
