@@ -15,4 +15,8 @@ public sealed record HttpUpdateOptions
     public TimeSpan Timeout { get; init; } = TimeSpan.FromMinutes(5);
     /// <summary>Gets the maximum number of permitted redirects.</summary>
     public int MaxRedirects { get; init; } = 5;
+    /// <summary>Gets the http, https or socks5 proxy URL; null uses the system proxy.</summary>
+    public string? Proxy { get; init; }
+    /// <summary>True follows redirects; otherwise a redirect response is returned as is.</summary>
+    public bool FollowRedirects { get; init; }
 }

@@ -293,6 +293,37 @@ public sealed class PreparedInstallation : IDisposable
     return Task.FromResult(result);
   }
 
+  /// <summary>
+  /// Hand this installation to the install script: copy the verified stage to snapshot/ in a new job folder under
+  /// <paramref name="root"/>, named by the transaction id, with the records the script copies into the state directory,
+  /// and remove the stage, which the script creates again and owns from then on. Returns the job folder.
+  /// </summary>
+  internal string WriteJob(string root)
+  {
+    var stage = Paths.Stage(Journal.TransactionId);
+    var directory = Path.Combine(root, Journal.TransactionId);
+    var snapshot = Path.Combine(directory, "snapshot");
+    foreach (var folder in Directory.EnumerateDirectories(stage, "*", SearchOption.AllDirectories).Prepend(stage))
+      Directory.CreateDirectory(Path.Combine(snapshot, Path.GetRelativePath(stage, folder)));
+    foreach (var file in Directory.EnumerateFiles(stage, "*", SearchOption.AllDirectories))
+      File.Copy(file, Path.Combine(snapshot, Path.GetRelativePath(stage, file)));
+    foreach (var phase in new[] { "switching", "committed", "rolling-back" })
+      InstallationPaths.Write(Path.Combine(directory, phase + ".json"), Journal with { Phase = phase });
+    InstallationPaths.Write(Path.Combine(directory, "new-state.json"), Journal.NewState);
+    if (Journal.PreviousState is not null) InstallationPaths.Write(Path.Combine(directory, "old-state.json"), Journal.PreviousState);
+    foreach (var name in new[] { "success", "restarted" })
+      InstallationPaths.Write(Path.Combine(directory, name + ".json"), new InstallResult { Success = true, InstalledVersion = ReleaseVersion });
+    InstallationPaths.Write(Path.Combine(directory, "failure.json"), new InstallResult
+    {
+      RolledBack = true,
+      InstalledVersion = PreviousVersion,
+      Error = "The install script failed and restored the previous installation."
+    });
+    InstallationPaths.DeleteTree(stage);
+    Applied = true;
+    return directory;
+  }
+
   public void Dispose()
   {
     if (Disposed) return;

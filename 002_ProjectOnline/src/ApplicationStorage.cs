@@ -114,4 +114,18 @@ internal static class ApplicationStorage
     public static void OpenDataDirectory()
         => Process.Start(new ProcessStartInfo(DataDirectory) { UseShellExecute = true });
 
+    public static void Log(string message)
+    {
+        try
+        {
+            lock (LogLock)
+            {
+                Directory.CreateDirectory(DataDirectory);
+                File.AppendAllText(Path.Combine(DataDirectory, "ProjectOnline.log"), $"{DateTimeOffset.Now:O} {message}{Environment.NewLine}");
+            }
+        }
+        catch (Exception error) when (error is not OutOfMemoryException and not StackOverflowException)
+        {
+        }
+    }
 }

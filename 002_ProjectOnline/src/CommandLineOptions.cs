@@ -117,7 +117,7 @@ internal sealed record CommandLineOptions
             };
         }
 
-        foreach (Option duplicate in new[]
+        foreach (Option duplicate in new Option[]
         {
             install,
             uninstall,

@@ -80,7 +80,7 @@ internal sealed class TargetState(CheckSettings settings)
         }
 
         if (Failures < Settings.FailureThreshold) Failures++;
-        Status = Failures >= Settings.FailureThreshold ? TargetStatus.Failure : TargetStatus.Degraded;
+        Status = Failures >= Settings.FailureThreshold ? TargetStatus.Failure : TargetStatus.Warning;
     }
 
     public bool TakeAlert(TimeSpan now)
