@@ -31,6 +31,13 @@ public sealed class UpdateTests : IDisposable
         => Assert.Throws<FormatException>(() => UpdateSettings.Load(Config($"autoupdates\n\turl {url}\n\tintervalDays {days}\n")));
 
     [Fact]
+    public void TheEmbeddedReleaseKeyLoads()
+    {
+        using var key = new StreamReader(typeof(UpdateService).Assembly.GetManifestResourceStream("ProjectOnline.update_public.key")!);
+        _ = new Fensavik.UpdateClient(new() { ApplicationId = UpdateSettings.ApplicationId, CurrentVersion = UpdateSettings.CurrentVersion, PublicKeyPem = key.ReadToEnd() }, null);
+    }
+
+    [Fact]
     public void HistoryKeepsChecksDeclinesAndBansAcrossSaveAndLoad()
     {
         var path = Path.Combine(Folder, "update-state.json");
