@@ -140,6 +140,8 @@ public partial class App : Application
                     {
                         ApplicationStorage.Log("Updates: cleanup failed: " + exception.GetType().Name + ".");
                     }
+                    if (Stopping)
+                        return;
 
                     try
                     {
@@ -158,7 +160,8 @@ public partial class App : Application
                     Tray = new TrayController(Dispatcher, notifications, ShutdownAsync, ApplicationStorage.ConfigPath, null, null,
                         () => Updates?.ReloadConfiguration());
                     await Tray.ReloadAsync();
-                    Updates?.Start();
+                    if (!Stopping)
+                        Updates?.Start();
                 }
             }
         }
