@@ -160,8 +160,7 @@ public partial class App : Application
                     Tray = new TrayController(Dispatcher, notifications, ShutdownAsync, ApplicationStorage.ConfigPath, null, null,
                         () => Updates?.ReloadConfiguration());
                     await Tray.ReloadAsync();
-                    if (!Stopping)
-                        Updates?.Start();
+                    Updates?.Start();
                 }
             }
         }
