@@ -26,8 +26,8 @@ internal static class ApplicationStorage
     public static (bool Installed, bool Pending) ReadInstallationState()
     {
         using var key = Registry.CurrentUser.OpenSubKey(RegistryPath);
-        bool installed = key?.GetValue("Installed") is int value && value == 1;
-        bool pending = key?.GetValue("InstallationPending") is int resume && resume == 1;
+        bool installed = key?.GetValue("Installed") is 1;
+        bool pending = key?.GetValue("InstallationPending") is 1;
         return (installed, pending);
     }
 
@@ -45,14 +45,14 @@ internal static class ApplicationStorage
                                     .GetManifestResourceStream("ProjectOnline.ProjectOnline.conf")!;
         using var ms = new MemoryStream();
         stream.CopyTo(ms);
-        byte[] defaultBedingt = ms.ToArray();
+        byte[] embeddedTemplate = ms.ToArray();
         string baselinePath = Path.Combine(DataDirectory, "ProjectOnline.default.conf");
         string localTemplatePath = Path.Combine(AppContext.BaseDirectory, "ProjectOnline.conf");
         byte[] template = !installing && File.Exists(baselinePath)
             ? File.ReadAllBytes(baselinePath)
             : File.Exists(localTemplatePath)
                 ? File.ReadAllBytes(localTemplatePath)
-                : defaultBedingt;
+                : embeddedTemplate;
 
         CreateConfiguration(ConfigPath, baselinePath, template);
     }
