@@ -56,12 +56,12 @@ internal sealed record CommandLineOptions
             Description = "Exit any running instance and remove installation and startup registration. Preserve application files and settings.",
             Arity = ArgumentArity.Zero
         };
-        var files = new Option<bool>("--install-files")
+        var installFiles = new Option<bool>("--install-files")
         {
             Arity = ArgumentArity.Zero,
             Hidden = true,
         };
-        var restart = new Option<int?>("--wait-for-exit")
+        var waitForExit = new Option<int?>("--wait-for-exit")
         {
             Arity = ArgumentArity.ExactlyOne,
             HelpName = "pid",
@@ -82,8 +82,8 @@ internal sealed record CommandLineOptions
         {
             install,
             uninstall,
-            files,
-            restart,
+            installFiles,
+            waitForExit,
             toastActivated,
             embedding,
         };
@@ -97,8 +97,8 @@ internal sealed record CommandLineOptions
         });
         if (parse.Errors.Count > 0)
         {
-            throw new System.ArgumentException(string.Join(
-                System.Environment.NewLine,
+            throw new ArgumentException(string.Join(
+                Environment.NewLine,
                 parse.Errors.Select(error => error.Message)));
         }
 
@@ -106,7 +106,7 @@ internal sealed record CommandLineOptions
             || parse.GetResult("--version") is OptionResult { Implicit: false })
         {
             using StringWriter information = new();
-            parse.Invoke(new System.CommandLine.InvocationConfiguration
+            parse.Invoke(new InvocationConfiguration
             {
                 Error = information,
                 Output = information,
@@ -121,15 +121,15 @@ internal sealed record CommandLineOptions
         {
             install,
             uninstall,
-            files,
-            restart,
+            installFiles,
+            waitForExit,
             toastActivated,
             embedding
         })
         {
             if (parse.GetResult(duplicate) is { IdentifierTokenCount: > 1 })
             {
-                throw new System.ArgumentException(
+                throw new ArgumentException(
                     $"{duplicate.Name} can only be specified once.");
             }
         }
@@ -138,15 +138,15 @@ internal sealed record CommandLineOptions
         {
             Install = parse.GetValue(install),
             Uninstall = parse.GetValue(uninstall),
-            CopyFiles = parse.GetValue(files),
-            WaitForExit = parse.GetValue(restart),
+            CopyFiles = parse.GetValue(installFiles),
+            WaitForExit = parse.GetValue(waitForExit),
             ToastActivated = parse.GetValue(toastActivated),
             Embedding = parse.GetValue(embedding),
         };
         if (options.WaitForExit is <= 0
-            || options.WaitForExit == System.Environment.ProcessId)
+            || options.WaitForExit == Environment.ProcessId)
         {
-            throw new System.ArgumentException(
+            throw new ArgumentException(
                 "--wait-for-exit requires the ID of another process, greater than zero.");
         }
         if (options.Uninstall
@@ -154,23 +154,23 @@ internal sealed record CommandLineOptions
                 || options.WaitForExit is not null || options.ToastActivated
                 || options.Embedding))
         {
-            throw new System.ArgumentException(
+            throw new ArgumentException(
                 "--uninstall cannot be combined with other actions.");
         }
         if (options.CopyFiles && (options.Install || options.WaitForExit is not null))
         {
-            throw new System.ArgumentException(
+            throw new ArgumentException(
                 "--install-files cannot be combined with other actions.");
         }
         if (options.Install && options.WaitForExit is not null)
         {
-            throw new System.ArgumentException(
+            throw new ArgumentException(
                 "--install cannot be combined with --wait-for-exit.");
         }
         if ((options.ToastActivated || options.Embedding)
             && (options.Install || options.CopyFiles || options.WaitForExit is not null))
         {
-            throw new System.ArgumentException(
+            throw new ArgumentException(
                 "Notification activation cannot be combined with installation or restart options.");
         }
         return options;
