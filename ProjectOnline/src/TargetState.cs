@@ -1,8 +1,8 @@
 namespace ProjectOnline;
 
-// Per-Ziel-Zustand der Ausführung: Fehlerzähler – ab Schwellwert gilt das
-// Ziel als "Failure" –, Status, Anzeigetext sowie die Maintenance- und
-// Alert-Reihenfolge.
+// Run state of one target: the failure count (from the threshold on, the
+// target counts as "Failure"), status, display text, and the maintenance and
+// alert sequence.
 internal sealed class TargetState(CheckSettings settings)
 {
     private CheckSettings Settings = settings;
