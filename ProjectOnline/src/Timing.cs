@@ -6,10 +6,8 @@ using System.Threading.Tasks;
 namespace ProjectOnline {
 
   internal static class Timing {
- #pragma warning disable CA1861
     private static readonly TimeSpan MaxTimerDelay = TimeSpan.FromMilliseconds(int.MaxValue);
     private static readonly TimeSpan MinTimerDelay = TimeSpan.FromMilliseconds(1);
- #pragma warning restore CA1861
 
     public static async Task DelayAsync(TimeSpan delay, CancellationToken cancellationToken) {
       var started = Stopwatch.GetTimestamp();
