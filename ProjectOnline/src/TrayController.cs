@@ -39,7 +39,7 @@ internal sealed class TrayController : IAsyncDisposable
         Exit = exit;
         ConfigurationPath = configurationPath;
         Clock = clock ?? TimeProvider.System;
-        Preferences = preferences ?? new("Software\\Fensavik\\ProjectOnline");
+        Preferences = preferences ?? new(ApplicationStorage.RegistryPath);
         ConfigurationReloaded = configurationReloaded;
         Menu.Items.Add(TargetsSeparator);
         Menu.Items.Add(SuspendItem);
