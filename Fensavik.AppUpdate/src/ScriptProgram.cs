@@ -12,8 +12,8 @@ internal static class ScriptProgram
     InstallationOptions options,
     RestartOptions? restart)
   {
-    var startupTimeout = (int)Math.Clamp(Math.Ceiling(options.ScriptStartupTimeout.TotalSeconds), 1, 86400);
-    var parentTimeout = (int)Math.Clamp(Math.Ceiling(options.ParentExitTimeout.TotalSeconds), 1, 86400);
+    var startupTimeout = (int)Math.Clamp(Math.Ceiling(options.ScriptStartupTimeout.TotalSeconds), 1, TimeSpan.SecondsPerDay);
+    var parentTimeout = (int)Math.Clamp(Math.Ceiling(options.ParentExitTimeout.TotalSeconds), 1, TimeSpan.SecondsPerDay);
     var stage = paths.Stage(job.Id);
     var backup = paths.Backup(job.Id);
     var lease = Path.Combine(paths.StateDirectory, "active-script");

@@ -5,7 +5,7 @@ namespace ProjectOnline;
 
 /// <summary>Persisted update checks: the source and time of the last check, and the versions declined or blocked.</summary>
 internal sealed record UpdateHistory {
-	private const long DeclineSeconds = 30L * 24 * 60 * 60;
+	private const long DeclineSeconds = 30 * TimeSpan.SecondsPerDay;
 	public string? CheckedSource { get; init; }
 	public long? LastCheck { get; init; }
 	public IReadOnlyDictionary<string, long> Declined { get; init; } = new Dictionary<string, long>();
@@ -14,7 +14,7 @@ internal sealed record UpdateHistory {
 	public static UpdateHistory Load(string path) => File.Exists(path) ? JsonSerializer.Deserialize<UpdateHistory>(File.ReadAllBytes(path)) ?? throw new InvalidDataException("The update history is empty.") : new();
 	public void Save(string path) => UpdateFiles.Write(path, JsonSerializer.SerializeToUtf8Bytes(this));
 
-	public bool IsDue(UpdateSettings settings, long now) => settings.Automatic && (CheckedSource != settings.Source || LastCheck is not long last || now - last >= settings.IntervalDays * 86400L);
+	public bool IsDue(UpdateSettings settings, long now) => settings.Automatic && (CheckedSource != settings.Source || LastCheck is not long last || now - last >= settings.IntervalDays * TimeSpan.SecondsPerDay);
 	public UpdateHistory Attempt(string source, long now) => this with { CheckedSource = source, LastCheck = now };
 
 	public bool IsDeclined(string version, long now) => Declined.TryGetValue(version, out long declined) && now - declined < DeclineSeconds;
