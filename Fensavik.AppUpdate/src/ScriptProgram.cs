@@ -22,8 +22,8 @@ internal static class ScriptProgram
     {
       throw new ArgumentException("Restart paths must be absolute.");
     }
-    string body;
-    string support;
+    string install;
+    string supervisor;
     string extension;
     if (OperatingSystem.IsWindows())
     {
@@ -36,7 +36,7 @@ internal static class ScriptProgram
         ["BACKUP"] = backup,
         ["LEASE"] = lease
       }.Select(static pair => "set \"" + pair.Key + "=" + CmdLiteral(pair.Value) + "\""));
-      body =
+      install =
 $"""
 @echo off
 setlocal DisableDelayedExpansion
@@ -122,7 +122,7 @@ endlocal
 type nul > "%JOB%\restart-started"
 copy /b /y "%JOB%\restarted.json" "{CmdLiteral(paths.ResultPath)}" >nul
 """;
-      support =
+      supervisor =
 $$"""
 @echo off
 setlocal DisableDelayedExpansion
@@ -154,7 +154,7 @@ exit /b
         ["backup"] = backup,
         ["lease"] = lease
       }.Select(static pair => pair.Key + "=" + ShQuote(pair.Value)));
-      body =
+      install =
 $$"""
 #!/bin/sh
 umask 077
@@ -213,7 +213,7 @@ cd {ShQuote(restart.WorkingDirectory)} || exit 1
 : > "$job/restart-started"
 cp "$job/restarted.json" {ShQuote(paths.ResultPath)}
 """;
-      support =
+      supervisor =
 $"""
 #!/bin/sh
 job={ShQuote(directory)}
@@ -232,11 +232,11 @@ exit 0
     }
     File.WriteAllText(
       Path.Combine(directory, "install" + extension),
-      body.ReplaceLineEndings(OperatingSystem.IsWindows() ? "\r\n" : "\n"),
+      install.ReplaceLineEndings(OperatingSystem.IsWindows() ? "\r\n" : "\n"),
       new UTF8Encoding(false));
     File.WriteAllText(
       Path.Combine(directory, "supervisor" + extension),
-      support.ReplaceLineEndings(OperatingSystem.IsWindows() ? "\r\n" : "\n"),
+      supervisor.ReplaceLineEndings(OperatingSystem.IsWindows() ? "\r\n" : "\n"),
       new UTF8Encoding(false));
   }
 
