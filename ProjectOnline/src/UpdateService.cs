@@ -91,7 +91,7 @@ internal sealed class UpdateService : IAsyncDisposable {
 			catch (InvalidUpdatePackageException ex) {
 				token.ThrowIfCancellationRequested(); UpdateHistory banned = History.Ban(version);
 				try { Persist(banned); }
-				catch (Exception ban) when (ban is not OutOfMemoryException and not StackOverflowException) { History = banned; ShowError($"Version {version} failed verification. Its block could not be saved and applies only to this session.", ban); return; }
+				catch (Exception saveError) when (saveError is not OutOfMemoryException and not StackOverflowException) { History = banned; ShowError($"Version {version} failed verification. Its block could not be saved and applies only to this session.", saveError); return; }
 				ShowError($"Version {version} failed verification and has been blocked.", ex); return;
 			}
 			using (prepared) { token.ThrowIfCancellationRequested(); await Install(prepared, token); }
@@ -146,9 +146,9 @@ internal sealed record UpdateSettings(string Source, int IntervalDays) {
 		using Microsoft.Extensions.Configuration.ConfigurationManager config = new();
 		config.Sources.Add(new EconfigConfigurationSource(path));
 		Microsoft.Extensions.Configuration.IConfigurationSection section = config.GetSection("autoupdates");
-		if (!config.GetChildren().Any(section => section.Key.Equals("autoupdates", StringComparison.OrdinalIgnoreCase))) return new(NormalizeSource(DefaultSource), 1);
+		if (!config.GetChildren().Any(child => child.Key.Equals("autoupdates", StringComparison.OrdinalIgnoreCase))) return new(NormalizeSource(DefaultSource), 1);
 		string? url = section["url"], days = section["intervalDays"];
-		if (section.Value is not null || url is null || days is null || section.GetChildren().Any(section => (!section.Key.Equals("url", StringComparison.OrdinalIgnoreCase) && !section.Key.Equals("intervalDays", StringComparison.OrdinalIgnoreCase)) || section.GetChildren().Any()))
+		if (section.Value is not null || url is null || days is null || section.GetChildren().Any(property => (!property.Key.Equals("url", StringComparison.OrdinalIgnoreCase) && !property.Key.Equals("intervalDays", StringComparison.OrdinalIgnoreCase)) || property.GetChildren().Any()))
 			throw new FormatException("autoupdates must contain url and intervalDays.");
 		return Parse(url == "null" ? "" : url, days);
 	}
