@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
+using Microsoft.Extensions.Configuration;
 using MySqlConnector;
 
 namespace ProjectOnline;
@@ -20,7 +21,7 @@ internal sealed class PingProtocol : ITargetProtocol
 			throw new FormatException("ping requires a destination address; 0.0.0.0 and :: are not destinations.");
 	}
 
-	public CheckSettings ReadSettings(Microsoft.Extensions.Configuration.IConfigurationSection section, CheckSettings inherited, string configurationDirectory) => inherited;
+	public CheckSettings ReadSettings(IConfigurationSection section, CheckSettings inherited, string configurationDirectory) => inherited;
 	public ITargetProbe CreateProbe(TargetSettings settings) => new PingProbe(settings);
 }
 
@@ -72,7 +73,7 @@ internal sealed class PortProtocol : ITargetProtocol
 			throw new FormatException("port requires a destination address; 0.0.0.0 and :: are not destinations.");
 	}
 
-	public CheckSettings ReadSettings(Microsoft.Extensions.Configuration.IConfigurationSection section, CheckSettings inherited, string configurationDirectory) => inherited;
+	public CheckSettings ReadSettings(IConfigurationSection section, CheckSettings inherited, string configurationDirectory) => inherited;
 	public ITargetProbe CreateProbe(TargetSettings settings) => new PortProbe(settings);
 }
 
@@ -111,8 +112,7 @@ internal static class ProxyConnection
 	{
 		if (proxy == null || scheme is "http" or "https") return;
 		if (scheme == "ping") throw new FormatException("ICMP ping cannot use the selected proxy; a system bypass rule is required.");
-		var proxyScheme = new Uri(proxy).Scheme;
-		if (proxyScheme is not ("socks5" or "socks5h"))
+		if (new Uri(proxy).Scheme is not ("socks5" or "socks5h"))
 			throw new FormatException("HTTP proxies are supported only for HTTP/HTTPS targets; use SOCKS5 or a system bypass rule.");
 	}
 
@@ -136,9 +136,8 @@ internal static class ProxyConnection
 				if (hasAuth)
 				{
 					var credentials = uri.UserInfo.Split(':', 2).Select(part => Encoding.UTF8.GetBytes(Uri.UnescapeDataString(part))).ToArray();
-					List<byte> auth = [1, (byte)credentials[0].Length];
-					auth.AddRange(credentials[0]); auth.Add((byte)credentials[1].Length); auth.AddRange(credentials[1]);
-					await stream.WriteAsync(auth.ToArray(), token).ConfigureAwait(false);
+					byte[] auth = [1, (byte)credentials[0].Length, .. credentials[0], (byte)credentials[1].Length, .. credentials[1]];
+					await stream.WriteAsync(auth, token).ConfigureAwait(false);
 					await stream.ReadExactlyAsync(method, token).ConfigureAwait(false);
 					if (method[0] != 1 || method[1] != 0) throw new IOException("SOCKS authentication failed.");
 				}
@@ -146,17 +145,15 @@ internal static class ProxyConnection
 				byte[] destination;
 				if (IPAddress.TryParse(host, out var ip))
 				{
-					var type = ip.AddressFamily == AddressFamily.InterNetwork ? (byte)0x01 : (byte)0x04;
-					var bytes = ip.GetAddressBytes();
-					destination = [type, .. bytes];
+					destination = [ip.AddressFamily == AddressFamily.InterNetwork ? (byte)0x01 : (byte)0x04, .. ip.GetAddressBytes()];
 				}
 				else
 				{
 					var name = Encoding.ASCII.GetBytes(host);
 					if (name.Length is < 1 or > 255) throw new IOException("SOCKS destination name is too long.");
-					destination = [(byte)0x03, (byte)name.Length, .. name];
+					destination = [0x03, (byte)name.Length, .. name];
 				}
-				byte[] request = [(byte)5, (byte)1, (byte)0, .. destination, (byte)(port >> 8), (byte)port];
+				byte[] request = [5, 1, 0, .. destination, (byte)(port >> 8), (byte)port];
 				await stream.WriteAsync(request, token).ConfigureAwait(false);
 				var head = new byte[4];
 				await stream.ReadExactlyAsync(head, token).ConfigureAwait(false);
