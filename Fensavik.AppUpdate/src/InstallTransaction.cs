@@ -6,12 +6,12 @@ namespace Fensavik;
 
 public static class InstallTransaction
 {
-  /// <summary>Return the private directory owned by UpdateFramework for <paramref name="installDirectory"/>.</summary>
+  /// <summary>Return the private directory owned by Fensavik for <paramref name="installDirectory"/>.</summary>
   public static string GetStateDirectory(string installDirectory) => new InstallationPaths(installDirectory).StateDirectory;
 
   /// <summary>
   /// Read the update state installed into <paramref name="installDirectory"/>. Missing state means the directory has not
-  /// been brought under update management yet; the CLI intentionally does not infer an installed version heuristically.
+  /// been brought under update management yet; Fensavik intentionally does not infer an installed version heuristically.
   /// </summary>
   public static InstalledApplicationState? ReadInstalledState(string installDirectory)
   {
