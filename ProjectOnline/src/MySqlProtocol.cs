@@ -27,7 +27,7 @@ internal sealed class MySqlProbe(TargetSettings settings) : ITargetProbe
 		var user = url.UserInfo.Split(':', 2);
 		var proxy = ProxyConnection.Resolve(url, settings.Check.Proxy);
 		await using var tunnel = proxy is null ? null : new SocksTunnel(url.IdnHost, port, proxy, cancellationToken);
-		var connection = new MySqlConnectionStringBuilder
+		var builder = new MySqlConnectionStringBuilder
 		{
 			Server = tunnel is null ? url.IdnHost : "127.0.0.1",
 			Port = (uint)(tunnel?.Port ?? port),
@@ -38,9 +38,9 @@ internal sealed class MySqlProbe(TargetSettings settings) : ITargetProbe
 		};
 		try
 		{
-			await using var client = new MySqlConnection(connection.ConnectionString);
-			await client.OpenAsync(cancellationToken).ConfigureAwait(false);
-			return new(true, $"MySQL {client.ServerVersion} connected");
+			await using var connection = new MySqlConnection(builder.ConnectionString);
+			await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
+			return new(true, $"MySQL {connection.ServerVersion} connected");
 		}
 		catch (MySqlException error) when (!cancellationToken.IsCancellationRequested)
 		{
