@@ -28,7 +28,7 @@ internal sealed class PingProtocol : ITargetProtocol
 internal sealed class PortProbe : ITargetProbe
 {
 	private readonly string Host; private readonly int Port;
-	private readonly string Proxy;
+	private readonly string? Proxy;
 	public PortProbe(TargetSettings settings)
 	{
 		Host = settings.Url.IdnHost;
